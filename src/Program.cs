@@ -109,6 +109,7 @@ namespace NLS950
                             Console.WriteLine("ERROR: Two NLS files? Maybe you need to double-quote your path if it contains spaces.");
                             return;
                         }
+                        state = 0;
                         break;
 
                     case 2: // -out
@@ -119,6 +120,7 @@ namespace NLS950
                             Console.WriteLine("ERROR: Two output paths? Maybe you need to double-quote your path if it contains spaces.");
                             return;
                         }
+                        state = 0;
                         break;
                 }
             }

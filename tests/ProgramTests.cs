@@ -56,10 +56,8 @@ namespace NLS950.Tests
         [Fact]
         public void ConvertsToOutPath()
         {
-            Directory.SetCurrentDirectory(folder);
-            File.Copy(table, "c_950.nls");
             var output = Path.Combine(folder, "out.txt");
-            Assert.Contains("Output file: " + output, Run(input, "-out", output));
+            Assert.Contains("Output file: " + output, Run(input, "-nls", table, "-out", output));
             Assert.Equal(NlsEncodingTests.Text, File.ReadAllText(output));
         }
 
@@ -101,6 +99,9 @@ namespace NLS950.Tests
         {
             Assert.Contains("ERROR: Two input files?", Run("a.txt", "b.txt"));
             Assert.Contains("ERROR: Input file is required.", Run("-nls", table));
+            Assert.Contains("ERROR: Two NLS files?", Run("a.txt", "-nls", "a.nls", "-nls", "b.nls"));
+            Assert.Contains("ERROR: Two output paths?", Run("a.txt", "-out", "a", "-out", "b"));
+            Assert.Contains("double-quote", Run("a.txt", "-nls", "my", "table.nls"));
         }
     }
 }
