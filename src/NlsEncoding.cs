@@ -99,8 +99,8 @@ namespace NLS950
 
                 var start = charIndex;
                 // This joins the lead byte left over from the previous call with the first byte of
-                // this buffer. The buffer must hold at least one byte here.
-                if (hasUnknownByte)
+                // this buffer. A call with no bytes keeps the lead byte and adds no char.
+                if (hasUnknownByte && byteCount > 0)
                 {
                     byte unkn = this.unknownByte;
                     byte b2 = bytes[byteIndex];

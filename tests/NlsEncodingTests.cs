@@ -67,11 +67,12 @@ namespace NLS950.Tests
         }
 
         [Fact]
-        public void DecoderJoinsCharacterSplitAcrossCalls()
+        public void DecoderJoinsCharacterSplitAcrossCallsAndSkipsEmptyCall()
         {
             var decoder = new NlsEncoding(new MemoryStream(Table())).GetDecoder();
             var chars = new char[4];
             Assert.Equal(1, decoder.GetChars(new byte[] { 0x41, 0xA4 }, 0, 2, chars, 0));
+            Assert.Equal(0, decoder.GetChars(new byte[0], 0, 0, chars, 1));
             Assert.Equal(1, decoder.GetChars(new byte[] { 0x40 }, 0, 1, chars, 1));
             Assert.Equal("A\u4E40", new string(chars, 0, 2));
         }
