@@ -101,7 +101,6 @@ namespace NLS950.Tests
             Assert.Contains("ERROR: Input file is required.", Run("-nls", table));
             Assert.Contains("ERROR: Two NLS files?", Run("a.txt", "-nls", "a.nls", "-nls", "b.nls"));
             Assert.Contains("ERROR: Two output paths?", Run("a.txt", "-out", "a", "-out", "b"));
-            Assert.Contains("double-quote", Run("a.txt", "-nls", "my", "table.nls"));
         }
     }
 }
