@@ -102,9 +102,8 @@ namespace NLS950
                 // this buffer. A call with no bytes keeps the lead byte and adds no char.
                 if (hasUnknownByte && byteCount > 0)
                 {
-                    byte unkn = this.unknownByte;
                     byte b2 = bytes[byteIndex];
-                    chars[charIndex++] = Encoding.ByteToUnicodeMap[leadByte][(unkn - leadByte) * 256 + b2];
+                    chars[charIndex++] = Encoding.ByteToUnicodeMap[leadByte][(unknownByte - leadByte) * 256 + b2];
                     byteIndex++;
                     byteCount--;
 
@@ -191,8 +190,7 @@ namespace NLS950
                     throw new FormatException();
                 }
 
-                var codePage = binaryReader.ReadUInt16();
-                CodePage = codePage;
+                CodePage = binaryReader.ReadUInt16();
 
                 MaxCharSize = binaryReader.ReadUInt16();
                 // Only single-byte and double-byte code pages are supported.
@@ -237,12 +235,10 @@ namespace NLS950
                     stream.Position += 2;
 
                     // Non-MBCS table (chars are typically 1 byte)
-                    int[] wordTable1 = new int[0xFF + 1];
-                    var type1 = new char[wordTable1.Length];
+                    var type1 = new char[0xFF + 1];
                     for (int i = 0; i < type1.Length; i++)
                     {
-                        wordTable1[i] = binaryReader.ReadUInt16();
-                        type1[i] = (char)wordTable1[i];
+                        type1[i] = (char)binaryReader.ReadUInt16();
                     }
                     ByteToUnicodeMap[0] = type1;
 
@@ -256,12 +252,10 @@ namespace NLS950
                     {
                         // Tables are read in the order the ranges appear in the header. For the
                         // range 0x81 to 0xFE this is 126 * 256 = 32256 words.
-                        int[] offArray = new int[(lb.End - lb.Start + 1) * 0x100];
-                        char[] arr = new char[offArray.Length];
-                        for (int i = 0; i < offArray.Length; i++)
+                        char[] arr = new char[(lb.End - lb.Start + 1) * 0x100];
+                        for (int i = 0; i < arr.Length; i++)
                         {
-                            offArray[i] = binaryReader.ReadUInt16();
-                            arr[i] = (char)offArray[i];
+                            arr[i] = (char)binaryReader.ReadUInt16();
                         }
                         this.ByteToUnicodeMap[lb.Start] = arr;
                     }
