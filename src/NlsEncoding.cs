@@ -52,10 +52,10 @@ namespace NLS950
             public NlsEncoding Encoding { get; private set; }
             /// <summary>
             /// True when the previous buffer ended on a lead byte. That byte is kept in unknownByte
-            /// and its range's Start in leadByte.
+            /// and its range's Start in leadRangeStart.
             /// </summary>
             private bool hasUnknownByte = false;
-            private byte leadByte = 0;
+            private byte leadRangeStart = 0;
             private byte unknownByte = 0;
 
             public NlsDecoder(NlsEncoding encoding)
@@ -71,11 +71,11 @@ namespace NLS950
             public override int GetCharCount(byte[] bytes, int index, int count)
             {
                 var save_hasUnknownByte = hasUnknownByte;
-                var save_leadByte = leadByte;
+                var save_leadRangeStart = leadRangeStart;
                 var save_unknownByte = unknownByte;
                 var result = GetChars(bytes, index, count, new char[count], 0);
                 hasUnknownByte = save_hasUnknownByte;
-                leadByte = save_leadByte;
+                leadRangeStart = save_leadRangeStart;
                 unknownByte = save_unknownByte;
                 return result;
             }
@@ -103,7 +103,7 @@ namespace NLS950
                 if (hasUnknownByte && byteCount > 0)
                 {
                     byte b2 = bytes[byteIndex];
-                    chars[charIndex++] = Encoding.ByteToUnicodeMap[leadByte][(unknownByte - leadByte) * 256 + b2];
+                    chars[charIndex++] = Encoding.ByteToUnicodeMap[leadRangeStart][(unknownByte - leadRangeStart) * 256 + b2];
                     byteIndex++;
                     byteCount--;
 
@@ -140,7 +140,7 @@ namespace NLS950
                                 else
                                 {
                                     hasUnknownByte = true;
-                                    leadByte = lb.Start;
+                                    leadRangeStart = lb.Start;
                                     unknownByte = b1;
                                 }
                             }
@@ -235,12 +235,12 @@ namespace NLS950
                     stream.Position += 2;
 
                     // Non-MBCS table (chars are typically 1 byte)
-                    var type1 = new char[0xFF + 1];
-                    for (int i = 0; i < type1.Length; i++)
+                    var singleByteTable = new char[0xFF + 1];
+                    for (int i = 0; i < singleByteTable.Length; i++)
                     {
-                        type1[i] = (char)binaryReader.ReadUInt16();
+                        singleByteTable[i] = (char)binaryReader.ReadUInt16();
                     }
-                    ByteToUnicodeMap[0] = type1;
+                    ByteToUnicodeMap[0] = singleByteTable;
 
                     // This skips four more bytes and then two 256-byte blocks. The lead-byte
                     // tables follow directly.
