@@ -289,9 +289,7 @@ namespace NLS950
                 for (i = byteIndex; i < byteIndex + byteCount; i++)
                 {
                     b = bytes[i];
-                    {
-                        chars[charIndex++] = ByteToUnicodeMap[0][b];
-                    }
+                    chars[charIndex++] = ByteToUnicodeMap[0][b];
                 }
 
                 return byteCount;
